@@ -1,4 +1,4 @@
-// The host's part, as BepInEx and Risk of Rain 2 do it on the stand-ins, and what came of each step
+// The host's part on the stand-ins, and what came of each step
 using System;
 using System.Linq;
 using AdrienCommando;

@@ -26,7 +26,7 @@ namespace MonoMod.RuntimeDetour.HookGen
     // One Harmony prefix a hooked method runs its hooks (orig, self, args), the last added first; orig calls the next or the method
     public static class HookEndpointManager
     {
-        private static readonly Harmony harmony = new Harmony("MonoMod.RuntimeDetour.HookGen");
+        private static readonly Harmony harmony = new("MonoMod.RuntimeDetour.HookGen");
         private static readonly Dictionary<MethodBase, List<Delegate>> hooks = new();
         [ThreadStatic]
         private static MethodBase runOriginal;
@@ -72,7 +72,7 @@ namespace MonoMod.RuntimeDetour.HookGen
             var hook = hooks[method][hookIndex];
             var origType = hook.Method.GetParameters()[0].ParameterType;
             var origParameters = origType.GetMethod("Invoke").GetParameters().Select(parameter => Expression.Parameter(parameter.ParameterType)).ToArray();
-            var callNext = Expression.Call(typeof(HookEndpointManager).GetMethod(nameof(Call), BindingFlags.NonPublic | BindingFlags.Static), Expression.Constant(method, typeof(MethodBase)), Expression.Constant(hookIndex - 1), Expression.NewArrayInit(typeof(object), origParameters.Select(parameter => Expression.Convert(parameter, typeof(object)))));
+            var callNext = Expression.Call(typeof(HookEndpointManager).GetMethod(nameof(Call), BindingFlags.NonPublic | BindingFlags.Static), Expression.Constant(method), Expression.Constant(hookIndex - 1), Expression.NewArrayInit(typeof(object), origParameters.Select(parameter => Expression.Convert(parameter, typeof(object)))));
             hook.DynamicInvoke(new object[] { Expression.Lambda(origType, callNext, origParameters).Compile() }.Concat(selfAndArgs).ToArray());
         }
     }

@@ -172,7 +172,7 @@ namespace UnityEngine
             return bundle;
         }
 
-        // The bundle is text, an asset a line; a prefab is a root named after its file, holding the bone chain that its line names
+        // A prefab is a root named after its file, holding the bone chain that its line names
         public T LoadAsset<T>(string name) where T : Object
         {
             if (!assets.ContainsKey(name) && boneChains.TryGetValue(name, out var boneChain))
