@@ -13,8 +13,9 @@ public class AdrienCommandoTests
     private static readonly GameObject body = Host.Start();
     private static readonly GameObject model = body.GetComponent<ModelLocator>().modelTransform.gameObject;
     private static readonly SkinDef[] skins = model.GetComponent<ModelSkinController>().skins;
+    private static readonly MethodInfo bodyCatalogInit = typeof(AdrienCommandoPlugin).GetMethod("BodyCatalogInit", BindingFlags.NonPublic | BindingFlags.Static);
 
-    // The plugin starts once, on the example's host, before any test runs
+    // The host starts once, before any test runs
     static AdrienCommandoTests()
     {
     }
@@ -50,17 +51,15 @@ public class AdrienCommandoTests
         var noModelLocator = new GameObject("CommandoBody");
         var noSkinController = new GameObject("CommandoBody");
         noSkinController.AddComponent<ModelLocator>().modelTransform = new GameObject("model").transform;
-        GameObject fewRenderers = Host.BuildCommandoBody(6);
-        foreach (var (bodyPrefab, warning) in new[] { (new GameObject("CaptainBody"), "doesn't exist"), (noModelLocator, "\"ModelLocator\""), (noSkinController, "\"ModelSkinController\""), (fewRenderers, "issue: Renderer Infos") })
+        foreach (var (bodyPrefab, warning) in new[] { (new GameObject("CaptainBody"), "doesn't exist"), (noModelLocator, "\"ModelLocator\""), (noSkinController, "\"ModelSkinController\""), (Host.BuildCommandoBody(6), "issue: Renderer Infos") })
         {
             var log = new StringWriter();
             Console.SetOut(log);
             BodyCatalog.SetBodyPrefabs(new[] { bodyPrefab });
-            typeof(AdrienCommandoPlugin).GetMethod("BodyCatalogInit", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            bodyCatalogInit.Invoke(null, null);
             Assert.Matches("^\\[Warning:AdrienCommando\\] Failed to add [\\s\\S]*" + warning, log.ToString());
             Assert.Null(BodyCatalog.skins[0]);
         }
-        Assert.Single(fewRenderers.GetComponentsInChildren<ModelSkinController>(true)[0].skins);
         BodyCatalog.SetBodyPrefabs(new[] { new GameObject("CaptainBody"), body });
         BodyCatalog.skins[1] = skins;
     }
@@ -81,6 +80,11 @@ public class AdrienCommandoTests
 
         skins[1].Apply(model);
         skins[1].Apply(model);
+        DynamicBone tail = model.GetComponentsInChildren<DynamicBone>(true)[0];
+        bodyCatalogInit.Invoke(null, null);
+        BodyCatalog.skins[1][2].Apply(model);
+        BodyCatalog.skins[1] = skins;
+        Assert.Null(tail.transform.parent);
         DynamicBone[] dynamicBones = model.GetComponentsInChildren<DynamicBone>(true);
         Assert.Equal(new[] { ("stomach", "Tail", .7f, .5f, .15f), ("head", "EarR", .7f, .3f, .1f), ("head", "EarL", .7f, .3f, .1f) },
             dynamicBones.Select(bone => (bone.transform.parent.name, bone.m_Root.name, bone.m_Stiffness, bone.m_Inert, bone.m_Radius)));

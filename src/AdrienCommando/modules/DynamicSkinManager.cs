@@ -13,7 +13,7 @@ namespace RuneFoxMods.DynamicSkins
 
         private readonly HashSet<SkinDef> dynamicSkinDefs = new();
         private readonly Dictionary<string, SortedList<int, Modification>> modificationsByToken = new();
-        private readonly Dictionary<GameObject, List<GameObject>> appliedModifications = new();
+        private readonly Dictionary<GameObject, (SkinDef skinDef, List<GameObject> instances)> appliedModifications = new();
 
         public void AddSkinDef(SkinDef skinDef)
         {
@@ -34,28 +34,28 @@ namespace RuneFoxMods.DynamicSkins
             orig(self, modelObject);
             try
             {
-                if (dynamicSkinDefs.Contains(self) && modificationsByToken.TryGetValue(self.nameToken, out var modifications))
-                {
-                    if (!appliedModifications.ContainsKey(modelObject))
-                    {
-                        var instances = appliedModifications[modelObject] = new List<GameObject>();
-                        foreach (var modification in modifications.Values)
-                        {
-                            instances.Add(ApplyModification(modification, modelObject));
-                        }
-                    }
-                }
-                else if (appliedModifications.TryGetValue(modelObject, out var instances))
+                if (appliedModifications.TryGetValue(modelObject, out var applied) && applied.skinDef != self)
                 {
                     appliedModifications.Remove(modelObject);
-                    for (int i = instances.Count - 1; i >= 0; i--)
+                    for (int i = applied.instances.Count - 1; i >= 0; i--)
                     {
-                        Transform[] instanceBones = instances[i].GetComponentsInChildren<Transform>(true);
+                        Transform[] instanceBones = applied.instances[i].GetComponentsInChildren<Transform>(true);
                         foreach (var renderer in modelObject.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                         {
                             renderer.bones = renderer.bones.Where(bone => !instanceBones.Contains(bone)).ToArray();
                         }
-                        Object.Destroy(instances[i]);
+                        Object.Destroy(applied.instances[i]);
+                    }
+                }
+                if (dynamicSkinDefs.Contains(self) && modificationsByToken.TryGetValue(self.nameToken, out var modifications))
+                {
+                    if (!appliedModifications.ContainsKey(modelObject))
+                    {
+                        var instances = (appliedModifications[modelObject] = (self, new())).instances;
+                        foreach (var modification in modifications.Values)
+                        {
+                            instances.Add(ApplyModification(modification, modelObject));
+                        }
                     }
                 }
             }
