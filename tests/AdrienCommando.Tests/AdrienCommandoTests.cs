@@ -48,10 +48,10 @@ public class AdrienCommandoTests
     [Fact]
     public void BrokenBodiesGetAWarningAndNoSkin()
     {
-        var noModelLocator = new GameObject("CommandoBody");
         var noSkinController = new GameObject("CommandoBody");
         noSkinController.AddComponent<ModelLocator>().modelTransform = new GameObject("model").transform;
-        foreach (var (bodyPrefab, warning) in new[] { (new GameObject("CaptainBody"), "doesn't exist"), (noModelLocator, "\"ModelLocator\""), (noSkinController, "\"ModelSkinController\""), (Host.BuildCommandoBody(6), "issue: Renderer Infos") })
+        GameObject fewRenderers = Host.BuildCommandoBody(6);
+        foreach (var (bodyPrefab, warning) in new[] { (new GameObject("CaptainBody"), "doesn't exist"), (new GameObject("CommandoBody"), "\"ModelLocator\""), (noSkinController, "\"ModelSkinController\""), (fewRenderers, "issue: Renderer Infos") })
         {
             var log = new StringWriter();
             Console.SetOut(log);
@@ -60,6 +60,7 @@ public class AdrienCommandoTests
             Assert.Matches("^\\[Warning:AdrienCommando\\] Failed to add [\\s\\S]*" + warning, log.ToString());
             Assert.Null(BodyCatalog.skins[0]);
         }
+        Assert.Single(fewRenderers.GetComponentsInChildren<ModelSkinController>(true)[0].skins);
         BodyCatalog.SetBodyPrefabs(new[] { new GameObject("CaptainBody"), body });
         BodyCatalog.skins[1] = skins;
     }
@@ -80,7 +81,7 @@ public class AdrienCommandoTests
 
         skins[1].Apply(model);
         skins[1].Apply(model);
-        DynamicBone tail = model.GetComponentsInChildren<DynamicBone>(true)[0];
+        var tail = model.GetComponentsInChildren<DynamicBone>(true)[0];
         bodyCatalogInit.Invoke(null, null);
         BodyCatalog.skins[1][2].Apply(model);
         BodyCatalog.skins[1] = skins;

@@ -47,15 +47,12 @@ namespace RuneFoxMods.DynamicSkins
                         Object.Destroy(applied.instances[i]);
                     }
                 }
-                if (dynamicSkinDefs.Contains(self) && modificationsByToken.TryGetValue(self.nameToken, out var modifications))
+                if (dynamicSkinDefs.Contains(self) && modificationsByToken.TryGetValue(self.nameToken, out var modifications) && !appliedModifications.ContainsKey(modelObject))
                 {
-                    if (!appliedModifications.ContainsKey(modelObject))
+                    var instances = (appliedModifications[modelObject] = (self, new())).instances;
+                    foreach (var modification in modifications.Values)
                     {
-                        var instances = (appliedModifications[modelObject] = (self, new())).instances;
-                        foreach (var modification in modifications.Values)
-                        {
-                            instances.Add(ApplyModification(modification, modelObject));
-                        }
+                        instances.Add(ApplyModification(modification, modelObject));
                     }
                 }
             }
