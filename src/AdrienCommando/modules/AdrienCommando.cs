@@ -145,13 +145,10 @@ namespace AdrienCommando
 
         private static void ReplaceShaders()
         {
-            string[] _materialPaths1 = new[]
-            {
+            LoadMaterialsWithReplacedShader("RoR2/Base/Shaders/HGStandard.shader",
                 "Assets/TexMat/AdrienMat.mat",
                 "Assets/TexMat/BnubbleGun.mat",
-                "Assets/TexMat/BnubbleGun001.mat"
-            };
-            LoadMaterialsWithReplacedShader("RoR2/Base/Shaders/HGStandard.shader", _materialPaths1);
+                "Assets/TexMat/BnubbleGun001.mat");
         }
 
         private static void LoadMaterialsWithReplacedShader(string shaderPath, params string[] materialPaths)
