@@ -17,10 +17,10 @@ namespace AdrienCommando
         {
             public SkinDef skinDef { get; }
             public GameObject bodyPrefab { get; }
-            public SkinAddedArgs(SkinDef newSkinDef, GameObject newGameObject)
+            public SkinAddedArgs(SkinDef newSkinDef, GameObject newBodyPrefab)
             {
                 skinDef = newSkinDef;
-                bodyPrefab = newGameObject;
+                bodyPrefab = newBodyPrefab;
             }
         }
 
