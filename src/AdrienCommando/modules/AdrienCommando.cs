@@ -177,15 +177,15 @@ namespace AdrienCommando
         {
             BeforeBodyCatalogInit();
 
-            var SkinDefAwake = typeof(SkinDef).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance);
+            var skinDefAwake = typeof(SkinDef).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance);
 
             // Temporarily disable skin awake to preserve mesh properties prior to awake
-            HookEndpointManager.Add(SkinDefAwake, (System.Action<System.Action<SkinDef>, SkinDef>)Nothing);
+            HookEndpointManager.Add(skinDefAwake, (System.Action<System.Action<SkinDef>, SkinDef>)Nothing);
 
             AddCommandoBodyAdrienSkinDefSkin();
 
             // Re-enable skin awake hook
-            HookEndpointManager.Remove(SkinDefAwake, (System.Action<System.Action<SkinDef>, SkinDef>)Nothing);
+            HookEndpointManager.Remove(skinDefAwake, (System.Action<System.Action<SkinDef>, SkinDef>)Nothing);
 
             AfterBodyCatalogInit();
         }
